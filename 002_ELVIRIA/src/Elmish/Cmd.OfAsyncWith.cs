@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using ELVIRIA.Core.SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 
 namespace Elmish;
 
@@ -41,6 +41,20 @@ public static partial class Cmd
                         dispatch.Invoke(toMsg.Invoke(operation));
                         return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                     }))));
+
+        /// <summary>
+        /// Create a command that handles messages of type <see cref="Operation{TProgress,TResult,TError}"/>
+        /// for a computation that reports no progress.
+        /// </summary>
+        public static FSharpList<FSharpFunc<FSharpFunc<Msg, Unit>, Unit>> eitherOperation<Arg, Result, Msg>(
+            FSharpFunc<FSharpAsync<Unit>, Unit> start,
+            FSharpFunc<Arg, FSharpAsync<Result>> computation, Arg arg,
+            FSharpFunc<Operation<Unit, Result, Exception>, Msg> toMsg) =>
+            eitherProgressableOperation(
+                start,
+                FSharpFunc<FSharpFunc<Unit, Unit>, FSharpFunc<Arg, FSharpAsync<Result>>>.FromConverter(_ => computation),
+                arg,
+                toMsg);
 
         /// <summary>
         /// Create a command that handles messages of type <see cref="Operation{TProgress,TResult,TError}"/>,

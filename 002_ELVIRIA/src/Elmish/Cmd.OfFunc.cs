@@ -1,7 +1,7 @@
 using System;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
-using ELVIRIA.Core.SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 
 namespace Elmish;
 

@@ -11,7 +11,7 @@ using Microsoft.FSharp.Core;
 using NuGet.Versioning;
 using Serilog;
 using Serilog.Context;
-using SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 using Unit = Microsoft.FSharp.Core.Unit;
 
 namespace ELVIRIA.Core

@@ -2,10 +2,10 @@ using System;
 using System.Text.RegularExpressions;
 using Microsoft.FSharp.Core;
 using ELVIRIA.Core.Helpers;
-using ActionName = SharedTypes.ActionName;
-using ApiId = SharedTypes.ApiId;
-using ClassName = SharedTypes.ClassName;
-using PackageName = SharedTypes.PackageName;
+using ActionName = ELVIRIA.Core.SharedTypes.ActionName;
+using ApiId = ELVIRIA.Core.SharedTypes.ApiId;
+using ClassName = ELVIRIA.Core.SharedTypes.ClassName;
+using PackageName = ELVIRIA.Core.SharedTypes.PackageName;
 
 namespace ELVIRIA.Core
 {

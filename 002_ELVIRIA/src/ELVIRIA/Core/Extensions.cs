@@ -84,7 +84,7 @@ public static partial class Extensions   // augmentations
         });
         var gi = gifunc();
         var headersContainsAuth = headers.TryGetValues("Authorization", out var authVal);
-        OptionModule.Iterate<IEnumerable<string>>(gi, FSharpPlus.Option.ofPair(headersContainsAuth, authVal));
+        OptionModule.Iterate<IEnumerable<string>>(gi, headersContainsAuth ? FSharpOption<IEnumerable<string>>.Some(authVal) : null);
         return headers;
     }
 

@@ -4,7 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using NuGet.Versioning;
-using SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 
 namespace ELVIRIA.Core
 {
@@ -55,8 +55,7 @@ namespace ELVIRIA.Core
                     null,
                     true,
                     false,
-                    false,
-                    null));
+                    false));
 
             return options;
         }
@@ -128,10 +127,12 @@ namespace ELVIRIA.Core
                             writeExceptionObject(writer, convertPropertyName, exn, () =>
                             {
                                 var writeInner = write<Exception>(writer, options);
+                                writer.WriteStartArray(convertPropertyName("InnerExceptions"));
                                 foreach (var inner in exn.InnerExceptions)
                                 {
                                     writeInner(inner);
                                 }
+                                writer.WriteEndArray();
                             });
                             return;
                     }
@@ -143,9 +144,8 @@ namespace ELVIRIA.Core
                 {
                     writeExceptionObject(writer, convertPropertyName, value, () =>
                     {
-                        // An array is opened under the "data" name before the dictionary is
-                        // serialized into it.
-                        writer.WriteStartArray(convertPropertyName("Data"));
+                        // The dictionary is serialized as the value of the "data" property.
+                        writer.WritePropertyName(convertPropertyName("Data"));
                         JsonSerializer.Serialize(writer, value.Data, options);
                     });
                     return;

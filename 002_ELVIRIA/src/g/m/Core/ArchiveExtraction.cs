@@ -1,6 +1,6 @@
 using System.Diagnostics;
-namespace g.m.Core;
-internal static class ArchiveExtraction
+namespace ELVIRIA.Core;
+public static partial class ArchiveExtraction
 {
     /// <summary>
     /// Logger is created once, from whatever Serilog.Log.Logger is when this class first
@@ -15,4 +15,10 @@ internal static class ArchiveExtraction
     /// </summary>
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     internal static int InitState;
+
+    /// <summary>
+    /// Opens the archive for reading; each caller gets its own instance to dispose.
+    /// </summary>
+    internal static global::System.IO.Compression.ZipArchive openArchive(global::System.IO.FileInfo source) =>
+        global::System.IO.Compression.ZipFile.OpenRead(source.FullName);
 }
