@@ -4,7 +4,7 @@ using System.Linq;
 using Foundation;
 using Microsoft.FSharp.Core;
 using Mono.Unix;
-using ELVIRIA.Core.SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 
 namespace ELVIRIA.Setup
 {

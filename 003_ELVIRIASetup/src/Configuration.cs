@@ -1,6 +1,6 @@
 using System.Reflection;
 using NuGet.Versioning;
-using ELVIRIA.Setup.Shared;
+using static ELVIRIA.Setup.Shared;
 using CoreConfiguration = ELVIRIA.Core.Configuration;
 using CoreExtensions = ELVIRIA.Core.Extensions;
 
@@ -53,6 +53,9 @@ namespace ELVIRIA.Setup
     {
         public static partial class Versions
         {
+            /// <summary>Names this assembly through typeof.</summary>
+            internal sealed class AssemblyGetter { }
+
             /// <summary>
             /// Internal, so only this assembly can reach the Assembly object. Callers outside it
             /// see only the parsed versions.

@@ -5,7 +5,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using NuGet.Versioning;
 using Serilog.Events;
-using ELVIRIA.Core.SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 namespace ELVIRIA.Setup
 {
     [CompilationMapping(SourceConstructFlags.Module)]

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
 using System.Threading;
-using Adb;
-using ConfigPackage;
-using FileHelper;
+using static ELVIRIA.Setup.Adb;
+using static ELVIRIA.Setup.ConfigPackage;
+using static ELVIRIA.Setup.FileHelper;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using NuGet.Versioning;
 using Serilog.Events;
-using Shared;
+using static ELVIRIA.Setup.Shared;
 using ELVIRIA.Core;
 using static ELVIRIA.Core.SharedTypes;
 

@@ -6,7 +6,7 @@ using Microsoft.FSharp.Core;
 using Serilog.Events;
 using SpiderEye;
 using SpiderEye.Bridge;
-using ELVIRIA.Core.SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 
 namespace ELVIRIA.Setup
 {

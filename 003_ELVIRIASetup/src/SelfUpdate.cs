@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using ELVIRIA.Core.SharedTypes;
+using static ELVIRIA.Core.SharedTypes;
 using static Microsoft.FSharp.Core.ExtraTopLevelOperators;
 namespace ELVIRIA.Setup
 {

@@ -8,9 +8,9 @@ namespace ELVIRIA.Setup
     {
         public static partial class Abi
         {
-            public sealed partial class gc : IEquatable<gc>, IStructuralEquatable, IComparable<gc>, IComparable, IStructuralComparable
+            public sealed partial class AbiType : IEquatable<AbiType>, IStructuralEquatable, IComparable<AbiType>, IComparable, IStructuralComparable
             {
-                public int CompareTo(gc obj)
+                public int CompareTo(AbiType obj)
                 {
                     // A null argument sorts before every instance, so this returns 1.
                     if (obj == null)
@@ -23,14 +23,14 @@ namespace ELVIRIA.Setup
 
                 public int CompareTo(object obj)
                 {
-                    // A non-gc argument throws InvalidCastException instead of being ordered.
-                    return CompareTo((gc)obj);
+                    // A non-AbiType argument throws InvalidCastException instead of being ordered.
+                    return CompareTo((AbiType)obj);
                 }
 
                 public int CompareTo(object obj, IComparer comp)
                 {
                     // The supplied comparer is ignored, and tags are compared directly.
-                    return CompareTo((gc)obj);
+                    return CompareTo((AbiType)obj);
                 }
 
                 public int GetHashCode(IEqualityComparer comp)
@@ -46,18 +46,18 @@ namespace ELVIRIA.Setup
 
                 public bool Equals(object obj, IEqualityComparer comp)
                 {
-                    var other = obj as gc;
+                    var other = obj as AbiType;
                     return other != null && _tag == other._tag;
                 }
 
-                public bool Equals(gc obj)
+                public bool Equals(AbiType obj)
                 {
                     return obj != null && _tag == obj._tag;
                 }
 
                 public override bool Equals(object obj)
                 {
-                    var other = obj as gc;
+                    var other = obj as AbiType;
                     return other != null && Equals(other);
                 }
             }

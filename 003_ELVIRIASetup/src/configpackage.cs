@@ -6,8 +6,8 @@ using Ionic.Zip;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Serilog.Events;
-using Shared;
-using ELVIRIA.Core.SharedTypes;
+using static ELVIRIA.Setup.Shared;
+using static ELVIRIA.Core.SharedTypes;
 
 namespace ELVIRIA.Setup
 {

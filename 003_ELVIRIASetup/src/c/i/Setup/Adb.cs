@@ -5,9 +5,9 @@ using CliWrap;
 using CliWrap.EventStream;
 using Serilog;
 
-namespace c.i.Setup;
+namespace ELVIRIA.Setup;
 
-static class Adb {
+static partial class Adb {
 	/// <summary>
 	/// Code can match empty because the digits are optional. Data stops at the first quote.
 	/// </summary>
