@@ -9,7 +9,7 @@ using static ELVIRIA.Core.SharedTypes;
 namespace ELVIRIA.Setup
 {
     [CompilationMapping(SourceConstructFlags.Module)]
-    public static class Dependencies
+    public static partial class Dependencies
     {
         [CompilationMapping(SourceConstructFlags.ObjectType)]
         public interface IDependencies
@@ -25,7 +25,7 @@ namespace ELVIRIA.Setup
 
         [Serializable]
         [CompilationMapping(SourceConstructFlags.ObjectType)]
-        public class DependenciesService : IDependencies
+        public partial class DependenciesService : IDependencies
         {
             internal FSharpFunc<LogEventLevel, FSharpFunc<string, Unit>> logger;
             internal FileHelper.IFileHelper fileHelper;

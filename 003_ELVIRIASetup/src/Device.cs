@@ -210,7 +210,7 @@ namespace ELVIRIA.Setup
                 }
                 // This checks for the package named in Configuration.Package. Only when it is
                 // already present is a cleanup step added.
-                bool hasLauncher = adb.IsInstalled(adbName, Configuration.Package.Name.Item);
+                bool hasLauncher = adb.IsInstalled(adbName, Core.Configuration.Package.Name.Item);
                 // Weight is proportional to file size: a 3 MB package gives 3,000,000 × 20 =
                 // 60,000,000. Fixed steps weigh 1 to 100, so large installs dominate the progress
                 // bar.
@@ -282,7 +282,7 @@ namespace ELVIRIA.Setup
                 FSharpFunc<LogEventLevel, string>.InvokeFast<Unit>(logger, LogEventLevel.Verbose, $"{adbName} - Cleaning up dependencies.");
                 try
                 {
-                    adb.Broadcast(adbName, Configuration.DeviceOwner.RemovalReceiver.ComponentName, Configuration.DeviceOwner.RemovalReceiver.Action.Name, FSharpList<Tuple<string, string>>.Empty);
+                    adb.Broadcast(adbName, Configuration.DeviceOwner.RemovalReceiver.ComponentName, Core.Configuration.DeviceOwner.RemovalReceiver.Action.Name, FSharpList<Tuple<string, string>>.Empty);
                     retry<Unit>(2,
                         FSharpFunc<Unit, Unit>.FromConverter(_ =>
                         {
@@ -291,7 +291,7 @@ namespace ELVIRIA.Setup
                         }),
                         FSharpFunc<Unit, Unit>.FromConverter(_ =>
                         {
-                            adb.Uninstall(adbName, PackageName.NewPackageName(Configuration.Package.Name.Item));
+                            adb.Uninstall(adbName, PackageName.NewPackageName(Core.Configuration.Package.Name.Item));
                             return null;
                         }));
                 }
@@ -299,7 +299,7 @@ namespace ELVIRIA.Setup
                 {
                     try
                     {
-                        adb.Broadcast(adbName, Configuration.SetupDevice.Receiver.ComponentName, Configuration.SetupDevice.Intent.OverrideMyPackageReplacedAction, FSharpList<Tuple<string, string>>.Empty);
+                        adb.Broadcast(adbName, Configuration.SetupDevice.Receiver.ComponentName, Core.Configuration.SetupDevice.Intent.OverrideMyPackageReplacedAction, FSharpList<Tuple<string, string>>.Empty);
                     }
                     catch (Exception)
                     {
@@ -308,10 +308,10 @@ namespace ELVIRIA.Setup
                 }
                 // The launcher is uninstalled only when the caller passes hasLauncher and the
                 // package is actually present.
-                bool isLauncherInstalled = adb.IsInstalled(adbName, Configuration.Launcher.Name.Item);
+                bool isLauncherInstalled = adb.IsInstalled(adbName, Core.Configuration.Launcher.Name.Item);
                 if (hasLauncher && isLauncherInstalled)
                 {
-                    adb.Uninstall(adbName, PackageName.NewPackageName(Configuration.Launcher.Name.Item));
+                    adb.Uninstall(adbName, PackageName.NewPackageName(Core.Configuration.Launcher.Name.Item));
                 }
             }
 
@@ -326,7 +326,7 @@ namespace ELVIRIA.Setup
                 GrantClientAppPermissions(adbName);
                 FSharpFunc<LogEventLevel, string>.InvokeFast<Unit>(logger, LogEventLevel.Verbose, $"{adbName} - Setting Device Owner.");
                 FSharpOption<PackageDetails> deviceOwner = adb.GetOwnerAppPackageDetails(adbName);
-                if (deviceOwner != null && deviceOwner.Value.jf.Equals((object)Configuration.DeviceOwner.Receiver.ComponentName, LanguagePrimitives.GenericEqualityComparer))
+                if (deviceOwner != null && deviceOwner.Value.ComponentName.Equals((object)Configuration.DeviceOwner.Receiver.ComponentName, LanguagePrimitives.GenericEqualityComparer))
                 {
                     FSharpFunc<LogEventLevel, string>.InvokeFast<Unit>(logger, LogEventLevel.Information, $"{adbName} - Not setting device owner because it's already set to the client app.");
                     return;
@@ -382,7 +382,7 @@ namespace ELVIRIA.Setup
                             OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>("ImageResize", endpoint)), endpoints.ImageResizeUrl),
                             OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>("UserAuthAuthority", endpoint)), endpoints.UserAuthenticationAuthorityUrl)
                         }));
-                    adb.Broadcast(adbName, Configuration.ConfigureDevice.Receiver.ComponentName, Configuration.ConfigureDevice.Intent.SetEndpointsAction, endpointList);
+                    adb.Broadcast(adbName, Configuration.ConfigureDevice.Receiver.ComponentName, Core.Configuration.ConfigureDevice.Intent.SetEndpointsAction, endpointList);
                     return null;
                 }), configuredEndpoints);
             }
@@ -407,7 +407,7 @@ namespace ELVIRIA.Setup
                     JSON json = settings.Item2;
                     FilePath settingsFile = fileHelper.CreateLocalSettingsFile(json);
                     adb.PushFile(adbName, settingsFile, "/sdcard/Setup/settings.json");
-                    adb.Broadcast(adbName, Configuration.SetupDevice.Receiver.ComponentName, Configuration.SetupDevice.Intent.ConfigureDeviceAction, FSharpList<Tuple<string, string>>.Cons(new Tuple<string, string>("ClientSettingsFile", "/sdcard/Setup/settings.json"), FSharpList<Tuple<string, string>>.Empty));
+                    adb.Broadcast(adbName, Configuration.SetupDevice.Receiver.ComponentName, Core.Configuration.SetupDevice.Intent.ConfigureDeviceAction, FSharpList<Tuple<string, string>>.Cons(new Tuple<string, string>("ClientSettingsFile", "/sdcard/Setup/settings.json"), FSharpList<Tuple<string, string>>.Empty));
                     return null;
                 }), clientSettings);
             }
@@ -537,7 +537,7 @@ namespace ELVIRIA.Setup
             {
                 SetUp(
                     adbName,
-                    ListModule.Map(FSharpFunc<Dependency, FilePath>.FromConverter(dependency => dependency.lr), dependencies),
+                    ListModule.Map(FSharpFunc<Dependency, FilePath>.FromConverter(dependency => dependency.FilePath), dependencies),
                     FSharpList<FilePath>.Empty,
                     FSharpList<FilePath>.Empty,
                     backendEnvironment,
