@@ -46,7 +46,7 @@ namespace ELVIRIA.Setup
         {
         }
 
-        private static void onUpdate(FilePath path)
+        internal static void onUpdate(FilePath path)
         {
             updateApp(path);
         }

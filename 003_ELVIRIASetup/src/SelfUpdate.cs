@@ -13,7 +13,7 @@ namespace ELVIRIA.Setup
 {
 
     [CompilationMapping(SourceConstructFlags.Module)]
-    public static class SelfUpdate
+    public static partial class SelfUpdate
     {
         /// <summary>
         /// Returns the text after the last " - " in the URI's last segment, after unescaping and
@@ -24,7 +24,7 @@ namespace ELVIRIA.Setup
         {
             var segments = uri.Segments;
             string tmp0 = Uri.UnescapeDataString(segments[segments.Length - 1]);
-            string[] tmp1 = tmp0.Split(" - ", 0);
+            string[] tmp1 = tmp0.Split(" - ", StringSplitOptions.None);
             return tmp1[tmp1.Length - 1].Trim();
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Foundation;
 using Ionic.Zip;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
@@ -16,6 +17,12 @@ namespace ELVIRIA.Setup
 
         /// <summary>An extracted package: its files, settings.json aside, and its settings.</summary>
         public sealed record ConfigurationPackage(FSharpList<FilePath> Files, FSharpOption<JSON> Settings);
+
+        /// <summary>The configuration packages of this user's data folder.</summary>
+        public static IConfigPackage forBundle() =>
+            new DefaultConfigPackage(
+                EntryPoint.Paths.getAppSubdirectory(NSSearchPathDirectory.ApplicationSupportDirectory, NSSearchPathDomain.User),
+                Shared.serilogLogger<string>());
 
         public partial class DefaultConfigPackage
         {

@@ -17,6 +17,8 @@ namespace ELVIRIA.Tests
     {
         public DirectoryInfo Root { get; } = Directory.CreateTempSubdirectory("elviria-headsets-");
         public string Home => Path.Combine(Root.FullName, "home");
+        /// <summary>The adb commands run, a line each.</summary>
+        public string Calls => Path.Combine(Root.FullName, "calls");
         public string AdbPath { get; }
         public List<string> Logged { get; } = new List<string>();
 
@@ -25,7 +27,7 @@ namespace ELVIRIA.Tests
             Directory.CreateDirectory(Home);
             var standIn = FindUp(Path.Combine("stubs", "adb", "adb"));
             AdbPath = Path.Combine(Root.FullName, "adb");
-            File.WriteAllText(AdbPath, $"#!/bin/sh\nADB_STANDIN_HOME='{Home}' exec python3 '{standIn}' \"$@\"\n");
+            File.WriteAllText(AdbPath, $"#!/bin/sh\necho \"$*\" >> '{Calls}'\nADB_STANDIN_HOME='{Home}' exec python3 '{standIn}' \"$@\"\n");
             File.SetUnixFileMode(AdbPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
