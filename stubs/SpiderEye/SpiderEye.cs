@@ -67,12 +67,13 @@ namespace SpiderEye
                 Console.WriteLine($"Window shows {uri.AbsolutePath.TrimStart('/')} ({content.Length} bytes).");
             }
 
+            var stdin = Console.In;
             var input = new Thread(() =>
             {
                 string line;
                 do
                 {
-                    line = Console.In.ReadLine();
+                    line = stdin.ReadLine();
                     if (line == null || line.Trim() == "close")
                         window.Close();
                 } while (line != null);
