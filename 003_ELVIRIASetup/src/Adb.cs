@@ -575,8 +575,8 @@ namespace ELVIRIA.Setup
                         });
 
                         return ValidateExecuteResult(
-                            validateOutput,
                             retryOutput,
+                            validateOutput,
                             ExecuteSetDeviceOwner(this, adbName, adminComponentName, null));
                     }
 
@@ -780,7 +780,7 @@ namespace ELVIRIA.Setup
             void IAdb.CreateDirectory(Shared.AdbName adbName, SharedTypes.DirectoryPath directoryPath)
             {
                 var path = directoryPath.Item;
-                var commandResult = ExecuteDeviceCommand(adbName, $"shell mkdir -p {path}");
+                var commandResult = ExecuteDeviceCommand(adbName, $"shell mkdir -p '{path}'");
                 var commandOutput = commandResult.StandardOutput;
                 if (!string.IsNullOrWhiteSpace(commandOutput))
                     throw new ShellCommandException(commandOutput);

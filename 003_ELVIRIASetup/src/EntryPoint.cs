@@ -25,7 +25,7 @@ namespace ELVIRIA.Setup
             {
                 // The request path is unescaped and joined onto the local path of the interface
                 // location, e.g. "/app" plus "index.html" gives "/app/index.html".
-                var filePath = Path.Combine(frontendUri.AbsolutePath, uri.GetComponents(UriComponents.Path, UriFormat.Unescaped));
+                var filePath = Path.Combine(frontendUri.LocalPath, uri.GetComponents(UriComponents.Path, UriFormat.Unescaped));
                 return Task.FromResult<Stream>(File.OpenRead(filePath));
             }
         }

@@ -8,13 +8,12 @@ namespace Foundation
 {
     public enum NSSearchPathDirectory
     {
-        ApplicationSupportDirectory = 14,
+        ApplicationSupportDirectory,
     }
 
-    [Flags]
     public enum NSSearchPathDomain
     {
-        User = 1,
+        User,
     }
 
     public class NSUrl

@@ -1,7 +1,7 @@
 // Stand-in for SpiderEye, the web-view window library, which is not served. It shows no web view:
 // Application.Run asks the content provider for the start page, as a web view would, prints one
 // line naming the page and its length, then keeps the window open until standard input gives the
-// line "close" or ends, which raises Closing as the window's close button would. The bridge runs no
+// line "close" or ends, which raises Closing once, as the window's close button would. The bridge runs no
 // page script, so every call to the page fails and says so. Written from what the setup program
 // calls, not from the library's code.
 using System;
@@ -74,9 +74,8 @@ namespace SpiderEye
                 do
                 {
                     line = stdin.ReadLine();
-                    if (line == null || line.Trim() == "close")
-                        window.Close();
-                } while (line != null);
+                } while (line != null && line.Trim() != "close");
+                window.Close();
             }) { IsBackground = true };
             input.Start();
             window.WaitUntilClosed();

@@ -27,6 +27,9 @@ namespace ELVIRIA.Tests
         {
             headsets.Add("1WMHH000", "Quest 2", packages: new[] { $"{Client} 1.0.0", "com.oculus.vrshell 62.0.0.275.353.5144" });
             File.WriteAllText(headsets.HeadsetFile("1WMHH000", "owner"), $"{Client}/{Client}.AdminReceiver\n");
+            File.WriteAllText(headsets.HeadsetFile("1WMHH000", "space"), "1000000\n");
+            Directory.CreateDirectory(headsets.HeadsetFile("1WMHH000", "sdcard"));
+            File.WriteAllText(headsets.HeadsetFile("1WMHH000", "sdcard/video.mp4"), new string('x', 4096));
             headsets.Add("2BKEY000", "Quest 2", state: "unauthorized");
             headsets.Add("emulator-5554", "sdk_phone");
 
@@ -41,8 +44,8 @@ namespace ELVIRIA.Tests
             Assert.Equal(Abi.AbiType.Arm64V8a, ready.Abi);
             Assert.Equal(new[] { Abi.AbiType.Arm64V8a, Abi.AbiType.ArmeabiV7a }, ready.SupportedAbis);
             Assert.Equal("62.0.0.275.353.5144", ready.FirmwareVersion.Value);
-            Assert.Equal(112310608L, ready.AvailableSpace.Value);
-            Assert.Equal(117135732L, ready.TotalSpace.Value);
+            Assert.Equal(999996L, ready.AvailableSpace.Value);
+            Assert.Equal(1000000L, ready.TotalSpace.Value);
             Assert.Equal("", devices[1].DeviceDetails);
             Assert.Same(DeviceStatus.Status.Unauthorized, devices[1].Status);
         }
@@ -210,6 +213,23 @@ namespace ELVIRIA.Tests
 
             Assert.False(File.Exists(headsets.HeadsetFile("Q1", "accounts")));
             Assert.Equal($"{Client}/{Client}.AdminReceiver\n", headsets.Read("Q1", "owner"));
+        }
+
+        [Fact]
+        public void AccountsOnAFocus3AreRetriedWithTheLauncherDisabledThenReEnabled()
+        {
+            const string launcher = "com.htc.vrs.launcher";
+            var focus = headsets.Add("F1", "VIVE Focus 3", packages: new[] { $"{Client} 1.0.0", $"{launcher} 3.0.0" });
+            File.WriteAllText(headsets.HeadsetFile("F1", "accounts"), launcher);
+
+            headsets.Adb.SetDeviceOwner(focus, SetupModel.ViveFocus3, receiver);
+
+            Assert.Equal($"{Client}/{Client}.AdminReceiver\n", headsets.Read("F1", "owner"));
+            Assert.Equal($"disable-user {launcher}\nenable {launcher}\nkeyevent 3\n", headsets.Read("F1", "log"));
+
+            var kept = headsets.Add("F2", "VIVE Focus 3", packages: new[] { $"{Client} 1.0.0", $"{launcher} 3.0.0" });
+            headsets.Touch("F2", "accounts");
+            Assert.Throws<Adb.ShellCommandException>(() => headsets.Adb.SetDeviceOwner(kept, SetupModel.ViveFocus3, receiver));
         }
 
         [Fact]

@@ -67,7 +67,7 @@ namespace ELVIRIA.Tests
         {
             ("Classroom/settings.json", "{\"volume\":7}"),
             ("Classroom/Apps/quiz.apk", "com.example.quiz"),
-            ("Classroom/Files/Videos/intro.mp4", "not really a video"),
+            ("Classroom/Files/Week 1/intro.mp4", "not really a video"),
         };
 
         [Fact]
@@ -112,7 +112,7 @@ namespace ELVIRIA.Tests
                 BackendEnvironment.Production, MakePackage(packageEntries), null, Collect(reports));
 
             Assert.Contains("com.example.quiz 3.0.0", headsets.Read("P1", "packages"));
-            Assert.Equal("not really a video", headsets.Read("P1", "sdcard/Files/Videos/intro.mp4"));
+            Assert.Equal("not really a video", headsets.Read("P1", "sdcard/Files/Week 1/intro.mp4"));
             using var settings = JsonDocument.Parse(headsets.Read("P1", "sdcard/Setup/settings.json"));
             Assert.Equal(7, settings.RootElement.GetProperty("volume").GetInt32());
             Assert.Equal("Room 4", settings.RootElement.GetProperty("deviceTitle").GetString());
@@ -152,12 +152,12 @@ namespace ELVIRIA.Tests
             Assert.False(Directory.Exists(Path.Combine(data.FullName, "ConfigPackage")));
             Assert.Equal("{\"volume\":7}", metadata.Settings.Value.Item);
             Assert.Equal(new[] { "Apps/quiz.apk" }, metadata.Apps);
-            Assert.Equal(new[] { "Files/Videos/intro.mp4" }, metadata.Files);
+            Assert.Equal(new[] { "Files/Week 1/intro.mp4" }, metadata.Files);
 
             configPackage.ExtractConfigurationPackage(package);
             var extracted = configPackage.GetConfigurationPackage(package);
             Assert.Equal(2, extracted.Files.Length);
-            Assert.Equal("Files/Videos/intro.mp4", configPackage.GetExtractedFilePath(extracted.Files.Single(f => f.Item.EndsWith(".mp4"))));
+            Assert.Equal("Files/Week 1/intro.mp4", configPackage.GetExtractedFilePath(extracted.Files.Single(f => f.Item.EndsWith(".mp4"))));
 
             configPackage.Delete();
             Assert.False(Directory.Exists(Path.Combine(data.FullName, "ConfigPackage")));

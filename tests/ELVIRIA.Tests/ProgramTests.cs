@@ -35,7 +35,7 @@ namespace ELVIRIA.Tests
 
         private string Frontend()
         {
-            var frontend = folder.CreateSubdirectory("frontend");
+            var frontend = folder.CreateSubdirectory("front end");
             File.WriteAllText(Path.Combine(frontend.FullName, "index.html"), "<html>setup</html>");
             File.WriteAllText(Path.Combine(frontend.FullName, "app.js"), "console.log('setup');");
             return new Uri(frontend.FullName + "/").ToString();
