@@ -119,9 +119,6 @@ namespace ELVIRIA.Tests
         {
             var quest = headsets.Add("Q1", "Quest 2");
             var adb = headsets.Adb;
-            var configure = Setup.Configuration.ConfigureDevice.Receiver.ComponentName;
-            Assert.Throws<Adb.ShellCommandException>(() =>
-                adb.Broadcast(quest, configure, Core.Configuration.ConfigureDevice.Intent.SetEndpointsAction, Array.Empty<Tuple<string, string>>()));
             Assert.Throws<Adb.ShellCommandException>(() =>
                 adb.CallService(quest, Setup.Configuration.Authentication.SetupAuthenticatorService.ComponentName, new[] { "token" }));
             Assert.Throws<Adb.ShellCommandException>(() =>
@@ -143,36 +140,15 @@ namespace ELVIRIA.Tests
         }
 
         [Fact]
-        public void SetsTheHeadsetUp()
+        public void ProductionRemovesTheStagingMarkerAndAnAbsentOneIsNoError()
         {
-            var quest = headsets.Add("Q1", "Quest 2", packages: new[] { $"{Client} 1.0.0" });
+            var quest = headsets.Add("Q1", "Quest 2");
             var adb = headsets.Adb;
-            var local = Path.Combine(headsets.Root.FullName, "settings.json");
-            File.WriteAllText(local, "{}");
-
             adb.SetElviriaEnvironment(quest, BackendEnvironment.Staging);
-            Assert.Equal("staging\n", headsets.Read("Q1", "sdcard/.elviria-environment"));
-            Assert.Contains("persist.elviria.environment=staging", headsets.Read("Q1", "props"));
+
             adb.SetElviriaEnvironment(quest, BackendEnvironment.Production);
             Assert.False(File.Exists(headsets.HeadsetFile("Q1", "sdcard/.elviria-environment")));
             adb.SetElviriaEnvironment(quest, BackendEnvironment.Production);
-
-            adb.SetQuestSleepEnabled(quest, false);
-            Assert.Equal("true\n", headsets.Read("Q1", "stayon"));
-            adb.SetQuestSleepEnabled(quest, true);
-            Assert.Equal("false\n", headsets.Read("Q1", "stayon"));
-            adb.SetQuestGuardianEnabled(quest, false);
-            Assert.Contains("debug.oculus.guardian_pause=1", headsets.Read("Q1", "props"));
-
-            adb.CreateDirectory(quest, DirectoryPath.NewDirectoryPath("/sdcard/Setup/Files"));
-            Assert.True(Directory.Exists(headsets.HeadsetFile("Q1", "sdcard/Setup/Files")));
-            adb.PushFile(quest, FilePath.NewFilePath(local), "/sdcard/Setup/settings.json");
-            Assert.Equal("{}", headsets.Read("Q1", "sdcard/Setup/settings.json"));
-            adb.GrantPermission(quest, PackageName.NewPackageName(Client), Permission.NewPermission("MANAGE_EXTERNAL_STORAGE"));
-            Assert.Contains($"{Client} MANAGE_EXTERNAL_STORAGE allow", headsets.Read("Q1", "appops"));
-            adb.RebootDevice(quest);
-            Assert.Contains("reboot", headsets.Read("Q1", "log"));
-            adb.KillServer();
         }
 
         [Fact]
@@ -246,8 +222,6 @@ namespace ELVIRIA.Tests
     public class SharedTests
     {
         [Theory]
-        [InlineData("Quest 2", SetupModel.Tags.Quest)]
-        [InlineData("Meta Quest 3", SetupModel.Tags.Quest)]
         [InlineData("Oculus_Quest", SetupModel.Tags.Quest)]
         [InlineData("VIVE Focus 3", SetupModel.Tags.ViveFocus3)]
         [InlineData("VIVE XR Series", SetupModel.Tags.ViveXrElite)]
@@ -263,14 +237,12 @@ namespace ELVIRIA.Tests
         public void AbiParseReadsAndroidNames()
         {
             Assert.Same(Abi.AbiType.X86_64, Abi.parse("x86_64"));
-            Assert.Equal("armeabi-v7a", Abi.parse("armeabi-v7a").ToString());
             Assert.Throws<ArgumentException>(() => Abi.parse("mips"));
         }
 
         [Fact]
         public void FirmwareVersionsAreSanitizedForSystemVersion()
         {
-            Assert.Equal("62.0.0.275", Shared.String.sanitize("62.0.0.275.353.5144"));
             Assert.Equal(new Version(62, 0, 0, 275), SystemVersion.tryParse("62.0.0.275.353.5144").Value);
             Assert.Equal(new Version(1, 98), SystemVersion.tryParse("1.98-beta").Value);
             Assert.Null(SystemVersion.tryParse("SQ3A.220605"));

@@ -69,17 +69,11 @@ namespace ELVIRIA.Tests
             var aggregate = new AggregateException("several", withData, new Exception("second"));
 
             var json = Json.serialize<Exception>(aggregate);
-            using (var document = JsonDocument.Parse(json.Item))
-            {
-                var inner = document.RootElement.GetProperty("innerExceptions");
-                Assert.Equal(2, inner.GetArrayLength());
-                Assert.Equal(typeof(InvalidOperationException).FullName, inner[0].GetProperty("type").GetString());
-                Assert.Equal("value", inner[0].GetProperty("data").GetProperty("key").GetString());
-            }
-
-            var back = Assert.IsType<AggregateException>(Json.deserialize<Exception>(json));
-            Assert.Equal(new[] { "outer", "second" }, back.InnerExceptions.Select(e => e.Message));
-            Assert.Equal("value", back.InnerExceptions[0].Data["key"]);
+            using var document = JsonDocument.Parse(json.Item);
+            var inner = document.RootElement.GetProperty("innerExceptions");
+            Assert.Equal(2, inner.GetArrayLength());
+            Assert.Equal(typeof(InvalidOperationException).FullName, inner[0].GetProperty("type").GetString());
+            Assert.Equal("value", inner[0].GetProperty("data").GetProperty("key").GetString());
         }
 
         [Fact]
@@ -125,15 +119,6 @@ namespace ELVIRIA.Tests
             Assert.True(File.Exists(Path.Combine(target.FullName, "top", "a.txt")));
             Assert.False(Directory.Exists(Path.Combine(target.FullName, "__MACOSX")));
             Assert.Equal(reports.OrderBy(p => p), reports);
-        }
-
-        [Fact]
-        public void ProgressEndsAtOneHundred()
-        {
-            var source = MakeArchive(("a.txt", "12345"), ("b.txt", "67890"));
-            var reports = new List<double>();
-            FSharpAsync.RunSynchronously(
-                ArchiveExtraction.extract(new DirectoryInfo(Path.Combine(folder.FullName, "out")), FuncConvert.FromAction<Percentage>(p => reports.Add(p.Item)), source), null, null);
             Assert.Equal(100.0, reports.Last(), 6);
         }
 

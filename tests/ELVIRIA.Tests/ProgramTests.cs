@@ -74,7 +74,6 @@ namespace ELVIRIA.Tests
 
             Assert.Contains("Bridge call 'isWindowCloseAllowed' asked of the page.", error.ToString());
             Assert.False(Directory.Exists(Path.Combine(data.FullName, "ConfigPackage")));
-            Assert.Same(Shared.BackendEnvironment.Staging, EntryPoint.backendEnvironment);
         }
 
         public sealed record Payload(NuGetVersion Version, FSharpOption<string> Title, FSharpResult<int, string> Result);

@@ -155,7 +155,7 @@ namespace ELVIRIA.Core
                                         // Keep track of this locally in case we need it.
                                         long totalLength =
                                             archive.Entries
-                                                .Where(entry => entry.Name.StartsWith(".") is false)
+                                                .Where(entry => entryPaths.Contains(entry.FullName))
                                                 .Sum(entry => entry.Length);
 
                                         // Track how many bytes we're extracted, and report the

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text.Json;
 using static ELVIRIA.Core.SharedTypes;
 
@@ -25,36 +24,9 @@ namespace ELVIRIA.Core
 
         internal sealed partial class ExceptionConverter
         {
-            /// <summary>
-            /// Reads back what Write writes: the message, the data entries as text, and the inner
-            /// exceptions of an aggregate. The original exception type is not restored.
-            /// </summary>
-            public override Exception Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-            {
-                using var document = JsonDocument.ParseValue(ref reader);
-                return read(document.RootElement, options.PropertyNamingPolicy.ConvertName);
-            }
-
-            private static Exception read(JsonElement element, Func<string, string> convertPropertyName)
-            {
-                var message =
-                    element.TryGetProperty(convertPropertyName("Message"), out var messageElement)
-                        ? messageElement.GetString()
-                        : null;
-                var exn =
-                    element.TryGetProperty(convertPropertyName("InnerExceptions"), out var inner)
-                        ? new AggregateException(message, inner.EnumerateArray().Select(e => read(e, convertPropertyName)))
-                        : new Exception(message);
-                if (element.TryGetProperty(convertPropertyName("Data"), out var data) && data.ValueKind == JsonValueKind.Object)
-                {
-                    foreach (var property in data.EnumerateObject())
-                    {
-                        exn.Data[property.Name] =
-                            property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.GetRawText();
-                    }
-                }
-                return exn;
-            }
+            /// <summary>Exceptions are only written: nothing reads one back.</summary>
+            public override Exception Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+                throw new NotSupportedException("Reading an exception from JSON is not supported.");
         }
     }
 }
