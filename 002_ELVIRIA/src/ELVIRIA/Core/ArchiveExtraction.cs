@@ -154,9 +154,7 @@ namespace ELVIRIA.Core
                                         // Compute the total size of all the relevant entries.
                                         // Keep track of this locally in case we need it.
                                         long totalLength =
-                                            archive.Entries
-                                                .Where(entry => entryPaths.Contains(entry.FullName))
-                                                .Sum(entry => entry.Length);
+                                            entryPaths.Sum(path => archive.GetEntry(path).Length);
 
                                         // Track how many bytes we're extracted, and report the
                                         // percentage of the total size across all entry paths.
