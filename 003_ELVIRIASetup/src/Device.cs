@@ -496,8 +496,8 @@ namespace ELVIRIA.Setup
             }
 
             /// <summary>
-            /// Adds deviceTitle to the settings JSON when one is given. d.Add throws if the JSON
-            /// already has a "deviceTitle" key. The result is then read back as SetupApiTokenAuth;
+            /// Sets deviceTitle in the settings JSON when one is given, in place of any title the
+            /// JSON already has. The result is then read back as SetupApiTokenAuth;
             /// if that parse fails, auth becomes None and only the JSON is used.
             /// </summary>
             public FSharpOption<Tuple<FSharpOption<SetupApiTokenAuth>, JSON>> SerializeSettings(FSharpOption<DeviceTitle> deviceTitle, FSharpOption<JSON> settings)
@@ -510,7 +510,7 @@ namespace ELVIRIA.Setup
                     if (deviceTitle != null)
                     {
                         string title = deviceTitle.Value.Item;
-                        d.Add("deviceTitle", title);
+                        d["deviceTitle"] = title;
                     }
 
                     JSON serializedSettings = Json.serialize<IDictionary<string, object>>(d);

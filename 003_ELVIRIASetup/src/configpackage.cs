@@ -66,7 +66,7 @@ namespace ELVIRIA.Setup
                 // package's contents.
                 if (tempDir.Exists) Directory.Delete(tempDirPath, true);
 
-                var zipFile = ZipFile.Read(filePath);
+                using var zipFile = ZipFile.Read(filePath);
                 string extractRoot = Path.GetFullPath(tempDirPath);
                 // The trailing separator keeps a sibling such as "ConfigPackage2" from passing the
                 // prefix test against "ConfigPackage".

@@ -155,6 +155,7 @@ namespace ELVIRIA.Tests
             Assert.Equal(new[] { "Files/Week 1/intro.mp4" }, metadata.Files);
 
             configPackage.ExtractConfigurationPackage(package);
+            using (File.Open(package.Item, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             var extracted = configPackage.GetConfigurationPackage(package);
             Assert.Equal(2, extracted.Files.Length);
             Assert.Equal("Files/Week 1/intro.mp4", configPackage.GetExtractedFilePath(extracted.Files.Single(f => f.Item.EndsWith(".mp4"))));
@@ -169,6 +170,7 @@ namespace ELVIRIA.Tests
         {
             var package = MakePackage(("Classroom/settings.json", "{}"), ("../../outside.txt", "x"));
             Assert.Throws<InvalidDataException>(() => configPackage.ExtractConfigurationPackage(package));
+            using (File.Open(package.Item, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             Assert.False(File.Exists(Path.Combine(data.FullName, "ConfigPackage", "Classroom", "settings.json")));
             Assert.False(File.Exists(Path.Combine(headsets.Root.FullName, "outside.txt")));
         }

@@ -75,7 +75,7 @@ namespace ELVIRIA.Core
                         // Buffering first lets the body be parsed here and read again by the
                         // caller; without it the network stream could be read only once.
                         await response.Content.LoadIntoBufferAsync();
-                        using var stream = await response.Content.ReadAsStreamAsync();
+                        var stream = await response.Content.ReadAsStreamAsync();
                         return await this.ProcessResponseContent(request, authToken, response, stream, cancellationToken);
                     }
                     else

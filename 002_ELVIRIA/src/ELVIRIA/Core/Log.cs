@@ -95,9 +95,10 @@ public static partial class Log
       if (needsToCache)
       {
         // The property factory is only available inside Enrich, so the cached properties are built
-        // lazily here and not when the identity is set.
-        cachedProperties = FSharpPlus.Map.values(MapModule.Map(FuncConvert.FromFunc<string, string, LogEventProperty>((name, value) => propertyFactory.CreateProperty(name, value)), properties));
+        // lazily here and not when the identity is set. The flag is cleared before the map is
+        // read, so an identity set meanwhile marks the cache stale again.
         needsToCache = false;
+        cachedProperties = FSharpPlus.Map.values(MapModule.Map(FuncConvert.FromFunc<string, string, LogEventProperty>((name, value) => propertyFactory.CreateProperty(name, value)), properties));
       }
 
       // AddOrUpdateProperty means these values replace any same-named property already on the
@@ -270,7 +271,7 @@ public static partial class Log
         // Buffering keeps the body readable after this check, so the caller can still read it and
         // the warning can include it, since the stream is rewound below.
         await response.Content.LoadIntoBufferAsync();
-        using var stream = await response.Content.ReadAsStreamAsync();
+        var stream = await response.Content.ReadAsStreamAsync();
         try
         {
           try
