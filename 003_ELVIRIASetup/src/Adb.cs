@@ -44,7 +44,7 @@ namespace ELVIRIA.Setup
 
         public sealed record PackageDetails(Shared.ComponentName ComponentName, FSharpOption<SharedTypes.VersionName> VersionName);
 
-        public sealed record DeviceSpace(long Used, long Avaiable);
+        public sealed record DeviceSpace(long Used, long Available);
 
         public interface IAdb
         {
@@ -333,9 +333,9 @@ namespace ELVIRIA.Setup
                 var supportedAbis = GetDeviceSupportedAbis(adbName);
                 var firmwareVersion = GetDeviceFirmwareVersion(adbName);
                 var space = GetDeviceSpace(adbName);
-                var available = space == null ? null : FSharpOption<long>.Some(space.Value.Avaiable);
+                var available = space == null ? null : FSharpOption<long>.Some(space.Value.Available);
                 // Total is derived as available plus used, e.g. 600 + 400 = 1000.
-                var total = space == null ? null : FSharpOption<long>.Some(space.Value.Avaiable + space.Value.Used);
+                var total = space == null ? null : FSharpOption<long>.Some(space.Value.Available + space.Value.Used);
 
                 return new Tuple<FSharpOption<SharedTypes.PackageName>, Shared.Serial, string, Shared.Abi.AbiType, Shared.Abi.AbiType[], FSharpOption<long>, FSharpOption<long>, Tuple<FSharpOption<string>>>(
                     ownerPackageName, serial, manufacturer, abi, supportedAbis, available, total, new Tuple<FSharpOption<string>>(firmwareVersion));

@@ -12,7 +12,7 @@ namespace ELVIRIA.Setup
             /// <summary>
             /// Implementations open the given address in the user's default browser.
             /// </summary>
-            void LaunchDefaultBrowser(Uri clrUrl);
+            void LaunchDefaultBrowser(Uri url);
         }
     }
 }

@@ -17,10 +17,10 @@ namespace ELVIRIA.Setup
 
         public interface IConfigPackage
         {
-            ConfigurationPackageMetadata GetConfigurationPackageMetadata(FilePath p0);
-            void ExtractConfigurationPackage(FilePath p0);
-            ConfigurationPackage GetConfigurationPackage(FilePath p0);
-            string GetExtractedFilePath(FilePath p0);
+            ConfigurationPackageMetadata GetConfigurationPackageMetadata(FilePath packagePath);
+            void ExtractConfigurationPackage(FilePath packagePath);
+            ConfigurationPackage GetConfigurationPackage(FilePath packagePath);
+            string GetExtractedFilePath(FilePath filePath);
             void Delete();
         }
 
