@@ -20,7 +20,7 @@ namespace ELVIRIA.Setup
             /// Lists the packages already on disk. File names that do not split into exactly a
             /// channel part and a version part are dropped rather than reported as errors.
             /// </summary>
-            Microsoft.FSharp.Collections.FSharpList<Shared.Dependency> GetDownloadedDependencies();
+            FSharpList<Shared.Dependency> GetDownloadedDependencies();
         }
 
         [Serializable]
@@ -29,14 +29,13 @@ namespace ELVIRIA.Setup
         {
             internal FSharpFunc<LogEventLevel, FSharpFunc<string, Unit>> logger;
             internal FileHelper.IFileHelper fileHelper;
-            Microsoft.FSharp.Collections.FSharpList<Shared.Dependency> IDependencies.GetDownloadedDependencies()
+            FSharpList<Shared.Dependency> IDependencies.GetDownloadedDependencies()
             {
                 FSharpFunc<LogEventLevel, string>.InvokeFast(logger, LogEventLevel.Information, "Getting downloaded dependencies.");
-                var tmp1 = fileHelper.GetDependencyFiles();
                 // Choose keeps only the files DependencyFromFile maps to Some, so the list is
                 // empty, not null, when there are no files.
-                var dependencies = SeqModule.ToList(SeqModule.Choose<FileInfo, Shared.Dependency>(Dependencies.DependencyFromFile.Instance, tmp1));
-                FSharpFunc<LogEventLevel, string>.InvokeFast(logger, LogEventLevel.Information, PrintfModule.PrintFormatToStringThen<string>(new Microsoft.FSharp.Core.PrintfFormat<string, Unit, string, string, Microsoft.FSharp.Collections.FSharpList<Shared.Dependency>>("Downloaded Dependencies: %P()", new object[]{(object) dependencies}, null )));
+                var dependencies = SeqModule.ToList(SeqModule.Choose<FileInfo, Shared.Dependency>(Dependencies.DependencyFromFile.Instance, fileHelper.GetDependencyFiles()));
+                FSharpFunc<LogEventLevel, string>.InvokeFast(logger, LogEventLevel.Information, PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, FSharpList<Shared.Dependency>>("Downloaded Dependencies: %P()", new object[]{ dependencies }, null )));
                 return dependencies;
             }
             [CompilationArgumentCounts(new int[]{ 1, 1, 1, 1 })]
@@ -46,11 +45,11 @@ namespace ELVIRIA.Setup
                 // Progress is reported as zero before the download starts, so the caller shows a
                 // fresh bar even when the download fails at once.
                 onProgress.Invoke(PercentageModule.zero);
-                FSharpFunc<LogEventLevel, string>.InvokeFast(logger, LogEventLevel.Information, PrintfModule.PrintFormatToStringThen<string>(new Microsoft.FSharp.Core.PrintfFormat<string, Unit, string, string, System.Tuple<string, Uri>>("Downloading latest version of %P() from %P().", new object[]{(object) contentChannelId, (object) uri}, null )));
+                FSharpFunc<LogEventLevel, string>.InvokeFast(logger, LogEventLevel.Information, PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, Tuple<string, Uri>>("Downloading latest version of %P() from %P().", new object[]{ contentChannelId, uri }, null )));
                 // The file name is channel, the "-_-" separator, then version, plus ".apk".
                 // DependencyFromFile splits on that same separator, so both sides have to change
                 // together. For example, channel "abc" and version 1.2.0 give "abc-_-1.2.0.apk".
-                fileHelper.DownloadDependency(uri, PrintfModule.PrintFormatToStringThen<string>(new Microsoft.FSharp.Core.PrintfFormat<string, Unit, string, string, System.Tuple<string, NuGetVersion>>("%s%P()-_-%A%P().apk", new object[]{(object) contentChannelId, (object) version}, new System.Type[]{ typeof(NuGetVersion)})), onProgress);
+                fileHelper.DownloadDependency(uri, PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, Tuple<string, NuGetVersion>>("%s%P()-_-%A%P().apk", new object[]{ contentChannelId, version }, new Type[]{ typeof(NuGetVersion)})), onProgress);
             }
         }
 
@@ -68,29 +67,26 @@ namespace ELVIRIA.Setup
             public override FSharpOption<Shared.Dependency> Invoke(FileInfo file)
             {
                 string fileName = Path.GetFileNameWithoutExtension(file.Name);
-                var tmp0 = Microsoft.FSharp.Collections.FSharpList<string>.Cons("-_-", Microsoft.FSharp.Collections.FSharpList<string>.Empty);
+                var separators = FSharpList<string>.Cons("-_-", FSharpList<string>.Empty);
                 // The separator is given as an array so it splits on the whole string "-_-" and
                 // not on single characters. Empty parts are kept, so "-_-1.0" still gives two
                 // parts with an empty channel.
-                var splittedFileName = SeqModule.ToList(fileName.Split(SeqModule.ToArray(tmp0), 0));
+                var splittedFileName = SeqModule.ToList(fileName.Split(SeqModule.ToArray(separators), StringSplitOptions.None));
                 if (splittedFileName.TailOrNull != null)
                 {
-                    tmp0 = splittedFileName;
                     // This check needs at least two parts.
-                    if (tmp0.TailOrNull.TailOrNull != null)
+                    if (splittedFileName.TailOrNull.TailOrNull != null)
                     {
-                        Microsoft.FSharp.Collections.FSharpList<string> tmp2 = tmp0.TailOrNull;
+                        FSharpList<string> versionParts = splittedFileName.TailOrNull;
                         // This check allows no more than two. Together with the check above, only
                         // names with exactly two parts go on.
-                        if (tmp2.TailOrNull.TailOrNull == null)
+                        if (versionParts.TailOrNull.TailOrNull == null)
                         {
-                            // The variable is reused here to hold the version part, the second
-                            // element, not the file name.
-                            fileName = tmp2.HeadOrDefault;
-                            string contentChannelId = tmp0.HeadOrDefault;
+                            string version = versionParts.HeadOrDefault;
+                            string contentChannelId = splittedFileName.HeadOrDefault;
                             // OfObj only gives None for null, and Split never returns null
                             // elements, so this Map always runs for names with two parts.
-                            return OptionModule.Map<string, Shared.Dependency>(new Dependencies.DependencyFromVersion(file, contentChannelId), OptionModule.OfObj<string>(fileName));
+                            return OptionModule.Map<string, Shared.Dependency>(new Dependencies.DependencyFromVersion(file, contentChannelId), OptionModule.OfObj<string>(version));
                         }
                     }
                 }
@@ -114,13 +110,13 @@ namespace ELVIRIA.Setup
                 this.file = file;
                 this.contentChannelId = contentChannelId;
             }
-            public override Shared.Dependency Invoke(string a)
+            public override Shared.Dependency Invoke(string versionText)
             {
                 ApiId channelId = ApiId.NewApiId(contentChannelId);
                 // This constructor throws on text that is not a valid version. An invalid version
                 // after "-_-" therefore ends the whole GetDownloadedDependencies call, instead of
                 // skipping that one file.
-                NuGetVersion version = new NuGetVersion(a);
+                NuGetVersion version = new NuGetVersion(versionText);
                 return new Shared.Dependency(channelId, FilePath.NewFilePath(file.FullName), version);
             }
         }
