@@ -23,9 +23,9 @@ namespace ELVIRIA.Setup
         internal static string GetLastNamePart(Uri uri, Unit unitVar0)
         {
             var segments = uri.Segments;
-            string tmp0 = Uri.UnescapeDataString(segments[segments.Length - 1]);
-            string[] tmp1 = tmp0.Split(" - ", StringSplitOptions.None);
-            return tmp1[tmp1.Length - 1].Trim();
+            string lastSegment = Uri.UnescapeDataString(segments[segments.Length - 1]);
+            string[] nameParts = lastSegment.Split(" - ", StringSplitOptions.None);
+            return nameParts[nameParts.Length - 1].Trim();
         }
 
 
@@ -53,16 +53,16 @@ namespace ELVIRIA.Setup
             }
             public int GetHashCode(System.Collections.IEqualityComparer comp)
             {
-                if (((object)this) != null)
+                if (this != null)
                 {
-                    int hashCompInternalPrivate = 0;
+                    int hash = 0;
                     // -1640531527 is 0x9E3779B9 read as a signed number, mixed in with shifts of
                     // the running hash. The file path is hashed first and the version second.
                     // Equals compares the version first, but that order does not affect whether
                     // the hashes agree.
-                    hashCompInternalPrivate = -1640531527 + (filePath.GetHashCode(comp) + ((hashCompInternalPrivate << 6) + (hashCompInternalPrivate >> 2)));
-                    hashCompInternalPrivate = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, version) + ((hashCompInternalPrivate << 6) + (hashCompInternalPrivate >> 2)));
-                    return hashCompInternalPrivate;
+                    hash = -1640531527 + (filePath.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+                    hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic(comp, version) + ((hash << 6) + (hash >> 2)));
+                    return hash;
                 }
                 return 0;
             }
@@ -72,7 +72,7 @@ namespace ELVIRIA.Setup
             }
             public bool Equals(object obj, System.Collections.IEqualityComparer comp)
             {
-                if (((object)this) != null)
+                if (this != null)
                 {
                     if (!(obj is LocalFileDetails))
                     {
@@ -81,19 +81,17 @@ namespace ELVIRIA.Setup
                     LocalFileDetails localFileDetails = (LocalFileDetails)obj;
                     if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, version, localFileDetails.version))
                     {
-                        FilePath obj1 = filePath;
-                        FilePath path = localFileDetails.filePath;
-                        return obj1.Equals((object)path, comp);
+                        return filePath.Equals(localFileDetails.filePath, comp);
                     }
                     return false;
                 }
                 // This branch is only reachable when the method is called through a null
                 // reference. It treats null as equal only to null.
-                return !(obj != null);
+                return obj == null;
             }
             public bool Equals(LocalFileDetails localFile)
             {
-                if (((object)this) != null)
+                if (this != null)
                 {
                     if (localFile == null)
                     {
@@ -105,7 +103,7 @@ namespace ELVIRIA.Setup
                     }
                     return filePath.Equals(localFile.filePath);
                 }
-                return !(((LocalFileDetails)localFile) != null);
+                return localFile == null;
             }
             public sealed override bool Equals(object obj)
             {
@@ -142,19 +140,16 @@ namespace ELVIRIA.Setup
             }
             public override string ToString()
             {
-                return PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<LocalConfiguration, string>, Unit, string, string, LocalConfiguration>("%+A")).Invoke(this);
+                return PrintFormatToString(new PrintfFormat<FSharpFunc<LocalConfiguration, string>, Unit, string, string, LocalConfiguration>("%+A")).Invoke(this);
             }
             public int CompareTo(LocalConfiguration obj)
             {
-                if (((object)this) != null)
+                if (this != null)
                 {
                     if (obj == null)
                     {
                         return 1;
                     }
-                    // This comparer is set but never used. The channel comparison below reloads
-                    // it.
-                    System.Collections.IComparer genericComparer = LanguagePrimitives.GenericComparer;
                     int num = string.CompareOrdinal(updateFileExtension, obj.updateFileExtension);
                     if (num < 0)
                     {
@@ -164,12 +159,9 @@ namespace ELVIRIA.Setup
                     {
                         return num;
                     }
-                    genericComparer = LanguagePrimitives.GenericComparer;
-                    ApiId apiId = channelId;
-                    ApiId id = obj.channelId;
-                    return apiId.CompareTo((object)id, genericComparer);
+                    return channelId.CompareTo(obj.channelId, LanguagePrimitives.GenericComparer);
                 }
-                if (((object)obj) != null)
+                if (obj != null)
                 {
                     return -1;
                 }
@@ -183,12 +175,12 @@ namespace ELVIRIA.Setup
             }
             public int CompareTo(object obj, System.Collections.IComparer comp)
             {
-                LocalConfiguration tmp1 = (LocalConfiguration)obj;
-                if (((object)this) != null)
+                LocalConfiguration other = (LocalConfiguration)obj;
+                if (this != null)
                 {
-                    if (((object)tmp1) != null)
+                    if (other != null)
                     {
-                        int num = string.CompareOrdinal(updateFileExtension, tmp1.updateFileExtension);
+                        int num = string.CompareOrdinal(updateFileExtension, other.updateFileExtension);
                         if (num < 0)
                         {
                             return num;
@@ -197,13 +189,11 @@ namespace ELVIRIA.Setup
                         {
                             return num;
                         }
-                        var tmp0 = tmp1.channelId;
-                        var id = tmp0;
-                        return channelId.CompareTo((object)id, comp);
+                        return channelId.CompareTo(other.channelId, comp);
                     }
                     return 1;
                 }
-                if (((object)tmp1) != null)
+                if (other != null)
                 {
                     return -1;
                 }
@@ -211,16 +201,14 @@ namespace ELVIRIA.Setup
             }
             public int GetHashCode(System.Collections.IEqualityComparer comp)
             {
-                if (((object)this) != null)
+                if (this != null)
                 {
-                    int hashCompInternalPrivate = 0;
-                    hashCompInternalPrivate = -1640531527 + (channelId.GetHashCode(comp) + ((hashCompInternalPrivate << 6) + (hashCompInternalPrivate >> 2)));
-                    int num = -1640531527;
-                    var tmp0 = updateFileExtension;
+                    int hash = 0;
+                    hash = -1640531527 + (channelId.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
                     // A null extension hashes as 0, so a configuration with a null extension can
                     // still be hashed.
-                    hashCompInternalPrivate = num + ((tmp0 != null ? tmp0.GetHashCode() : 0) + ((hashCompInternalPrivate << 6) + (hashCompInternalPrivate >> 2)));
-                    return hashCompInternalPrivate;
+                    hash = -1640531527 + ((updateFileExtension != null ? updateFileExtension.GetHashCode() : 0) + ((hash << 6) + (hash >> 2)));
+                    return hash;
                 }
                 return 0;
             }
@@ -230,27 +218,24 @@ namespace ELVIRIA.Setup
             }
             public bool Equals(object obj, System.Collections.IEqualityComparer comp)
             {
-                if (((object)this) != null)
+                if (this != null)
                 {
-                    LocalConfiguration tmp1 = obj as LocalConfiguration;
-                    LocalConfiguration obj1 = tmp1;
-                    if (obj1 != null)
+                    LocalConfiguration other = obj as LocalConfiguration;
+                    if (other != null)
                     {
-                        if (!string.Equals(updateFileExtension, obj1.updateFileExtension))
+                        if (!string.Equals(updateFileExtension, other.updateFileExtension))
                         {
                             return false;
                         }
-                        var tmp0 = obj1.channelId;
-                        var otherChannelId = tmp0;
-                        return channelId.Equals((object)otherChannelId, comp);
+                        return channelId.Equals(other.channelId, comp);
                     }
                     return false;
                 }
-                return !(obj != null);
+                return obj == null;
             }
             public bool Equals(LocalConfiguration obj)
             {
-                if (((object)this) != null)
+                if (this != null)
                 {
                     if (obj == null)
                     {
@@ -262,12 +247,11 @@ namespace ELVIRIA.Setup
                     }
                     return channelId.Equals(obj.channelId);
                 }
-                return !(((LocalConfiguration)obj) != null);
+                return obj == null;
             }
             public sealed override bool Equals(object obj)
             {
-                LocalConfiguration tmp1 = obj as LocalConfiguration;
-                LocalConfiguration localConfiguration = tmp1;
+                LocalConfiguration localConfiguration = obj as LocalConfiguration;
                 if (localConfiguration != null)
                 {
                     return Equals(localConfiguration);
@@ -301,18 +285,16 @@ namespace ELVIRIA.Setup
             internal Adb.IAdb adb;
             public FSharpOption<FilePath> GetNewVersionFilePath(NuGetVersion currentVersion)
             {
-                var tmp = this;
-                IEnumerable<LocalFileDetails> source;
                 // Only files whose whole name without extension parses as a version go on. Names
                 // like "setup-1.2.3" are skipped without any message.
-                IEnumerable<LocalFileDetails> tmp1 = SeqModule.Choose<FileInfo, LocalFileDetails>(new SelfUpdate.NewerUpdateFile(currentVersion), fileHelper.GetUpdateFiles(tmp.LocalConfiguration.updateFileExtension));
-                if (tmp1 == null)
+                IEnumerable<LocalFileDetails> newerFiles = SeqModule.Choose<FileInfo, LocalFileDetails>(new SelfUpdate.NewerUpdateFile(currentVersion), fileHelper.GetUpdateFiles(LocalConfiguration.updateFileExtension));
+                if (newerFiles == null)
                 {
-                    throw new System.ArgumentNullException("source");
+                    throw new ArgumentNullException("source");
                 }
                 // The sort is descending by version, so TryHead takes the newest. If two files
                 // share a version, the sort is stable and keeps their order from GetUpdateFiles.
-                source = SeqModule.SortWith(SelfUpdate.ByVersionDescending.Instance, tmp1);
+                IEnumerable<LocalFileDetails> source = SeqModule.SortWith(SelfUpdate.ByVersionDescending.Instance, newerFiles);
                 return OptionModule.Map(SelfUpdate.ToFilePath.Instance, SeqModule.TryHead(source));
             }
         }
@@ -333,21 +315,17 @@ namespace ELVIRIA.Setup
             public override FSharpOption<LocalFileDetails> Invoke(FileInfo file)
             {
                 string fileName = Path.GetFileNameWithoutExtension(file.Name);
-                FSharpOption<NuGetVersion> direct;
-                TryParse fromPred = null;
                 // The parser ignores its tuple argument and always hands back
                 // TryParseNuGetVersion, so the null values passed in are never read.
-                direct = FSharpFunc<System.Tuple<TryParse, NuGetVersion>, string>.InvokeFast<FSharpOption<NuGetVersion>>(SelfUpdate.NuGetVersionParser.Instance, new System.Tuple<TryParse, NuGetVersion>(fromPred, (NuGetVersion)null), fileName);
-                if (direct != null)
+                FSharpOption<NuGetVersion> parsedVersion = FSharpFunc<Tuple<TryParse, NuGetVersion>, string>.InvokeFast<FSharpOption<NuGetVersion>>(SelfUpdate.NuGetVersionParser.Instance, new Tuple<TryParse, NuGetVersion>(null, null), fileName);
+                if (parsedVersion != null)
                 {
-                    FSharpOption<NuGetVersion> some = direct;
                     // This comparison uses NuGetVersion's own ordering, so prerelease versions
                     // rank below the release with the same numbers. For example, 1.2.0-beta is not
                     // newer than 1.2.0.
-                    if (LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic(some.Value, currentVersion))
+                    if (LanguagePrimitives.HashCompare.GenericGreaterThanIntrinsic(parsedVersion.Value, currentVersion))
                     {
-                        NuGetVersion version = some.Value;
-                        return FSharpOption<LocalFileDetails>.Some(new LocalFileDetails(version, FilePath.NewFilePath(file.FullName)));
+                        return FSharpOption<LocalFileDetails>.Some(new LocalFileDetails(parsedVersion.Value, FilePath.NewFilePath(file.FullName)));
                     }
                 }
                 return null;
