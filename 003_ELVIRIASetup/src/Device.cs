@@ -94,7 +94,7 @@ namespace ELVIRIA.Setup
                 {
                     return num;
                 }
-                return setupStep.CompareTo((object)obj.setupStep, LanguagePrimitives.GenericComparer);
+                return setupStep.CompareTo(obj.setupStep, LanguagePrimitives.GenericComparer);
             }
 
             public int CompareTo(object obj)
@@ -118,7 +118,7 @@ namespace ELVIRIA.Setup
                 {
                     return num;
                 }
-                return setupStep.CompareTo((object)other.setupStep, comp);
+                return setupStep.CompareTo(other.setupStep, comp);
             }
 
             public int GetHashCode(System.Collections.IEqualityComparer comp)
@@ -142,7 +142,7 @@ namespace ELVIRIA.Setup
                 {
                     if (weight == step.weight)
                     {
-                        return setupStep.Equals((object)step.setupStep, comp);
+                        return setupStep.Equals(step.setupStep, comp);
                     }
                     return false;
                 }
@@ -157,11 +157,10 @@ namespace ELVIRIA.Setup
             public SetupProgress ToSetupProgress(FSharpList<Step> steps)
             {
                 FSharpList<long> weights = ListModule.Map(FSharpFunc<Step, long>.FromConverter(step => step.weight), steps);
-                Shared.SetupStep currentStep = setupStep;
                 return new SetupProgress(
                     weights,
-                    ListModule.FindIndex(FSharpFunc<Step, bool>.FromConverter(step => step.Equals((object)this, LanguagePrimitives.GenericEqualityComparer)), steps),
-                    currentStep);
+                    ListModule.FindIndex(FSharpFunc<Step, bool>.FromConverter(step => step.Equals(this, LanguagePrimitives.GenericEqualityComparer)), steps),
+                    setupStep);
             }
 
             public bool Equals(Step obj)
@@ -326,7 +325,7 @@ namespace ELVIRIA.Setup
                 GrantClientAppPermissions(adbName);
                 FSharpFunc<LogEventLevel, string>.InvokeFast<Unit>(logger, LogEventLevel.Verbose, $"{adbName} - Setting Device Owner.");
                 FSharpOption<PackageDetails> deviceOwner = adb.GetOwnerAppPackageDetails(adbName);
-                if (deviceOwner != null && deviceOwner.Value.ComponentName.Equals((object)Configuration.DeviceOwner.Receiver.ComponentName, LanguagePrimitives.GenericEqualityComparer))
+                if (deviceOwner != null && deviceOwner.Value.ComponentName.Equals(Configuration.DeviceOwner.Receiver.ComponentName, LanguagePrimitives.GenericEqualityComparer))
                 {
                     FSharpFunc<LogEventLevel, string>.InvokeFast<Unit>(logger, LogEventLevel.Information, $"{adbName} - Not setting device owner because it's already set to the client app.");
                     return;
@@ -377,10 +376,10 @@ namespace ELVIRIA.Setup
                         FSharpFunc<FSharpOption<Tuple<string, string>>, FSharpOption<Tuple<string, string>>>.FromConverter(x => x),
                         ListModule.OfArray(new[]
                         {
-                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>("GraphQLApi", endpoint)), endpoints.GraphQLApiUrl),
-                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>("GraphQLCurrentDevice", endpoint)), endpoints.GraphQLCurrentDeviceUrl),
-                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>("ImageResize", endpoint)), endpoints.ImageResizeUrl),
-                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>("UserAuthAuthority", endpoint)), endpoints.UserAuthenticationAuthorityUrl)
+                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>(Core.Configuration.ConfigureDevice.Intent.GraphQLApi, endpoint)), endpoints.GraphQLApiUrl),
+                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>(Core.Configuration.ConfigureDevice.Intent.GraphQLCurrentDevice, endpoint)), endpoints.GraphQLCurrentDeviceUrl),
+                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>(Core.Configuration.ConfigureDevice.Intent.ImageResize, endpoint)), endpoints.ImageResizeUrl),
+                            OptionModule.Map(FSharpFunc<string, Tuple<string, string>>.FromConverter(endpoint => new Tuple<string, string>(Core.Configuration.ConfigureDevice.Intent.UserAuthAuthority, endpoint)), endpoints.UserAuthenticationAuthorityUrl)
                         }));
                     adb.Broadcast(adbName, Configuration.ConfigureDevice.Receiver.ComponentName, Core.Configuration.ConfigureDevice.Intent.SetEndpointsAction, endpointList);
                     return null;
@@ -407,7 +406,7 @@ namespace ELVIRIA.Setup
                     JSON json = settings.Item2;
                     FilePath settingsFile = fileHelper.CreateLocalSettingsFile(json);
                     adb.PushFile(adbName, settingsFile, "/sdcard/Setup/settings.json");
-                    adb.Broadcast(adbName, Configuration.SetupDevice.Receiver.ComponentName, Core.Configuration.SetupDevice.Intent.ConfigureDeviceAction, FSharpList<Tuple<string, string>>.Cons(new Tuple<string, string>("ClientSettingsFile", "/sdcard/Setup/settings.json"), FSharpList<Tuple<string, string>>.Empty));
+                    adb.Broadcast(adbName, Configuration.SetupDevice.Receiver.ComponentName, Core.Configuration.SetupDevice.Intent.ConfigureDeviceAction, FSharpList<Tuple<string, string>>.Cons(new Tuple<string, string>(Core.Configuration.SetupDevice.Intent.ClientSettingsFile, "/sdcard/Setup/settings.json"), FSharpList<Tuple<string, string>>.Empty));
                     return null;
                 }), clientSettings);
             }
@@ -504,28 +503,26 @@ namespace ELVIRIA.Setup
             {
                 return OptionModule.Map(FSharpFunc<JSON, Tuple<FSharpOption<SetupApiTokenAuth>, JSON>>.FromConverter(json =>
                 {
-                    ExpandoObject expandoObj = Json.deserialize<ExpandoObject>(json);
-                    IDictionary<string, object> d = expandoObj;
+                    IDictionary<string, object> settingsProperties = Json.deserialize<ExpandoObject>(json);
 
                     if (deviceTitle != null)
                     {
-                        string title = deviceTitle.Value.Item;
-                        d["deviceTitle"] = title;
+                        settingsProperties["deviceTitle"] = deviceTitle.Value.Item;
                     }
 
-                    JSON serializedSettings = Json.serialize<IDictionary<string, object>>(d);
+                    JSON serializedSettings = Json.serialize<IDictionary<string, object>>(settingsProperties);
 
-                    FSharpOption<SetupApiTokenAuth> tupleAuth;
+                    FSharpOption<SetupApiTokenAuth> auth;
                     try
                     {
-                        tupleAuth = FSharpOption<SetupApiTokenAuth>.Some(Json.deserialize<SetupApiTokenAuth>(serializedSettings));
+                        auth = FSharpOption<SetupApiTokenAuth>.Some(Json.deserialize<SetupApiTokenAuth>(serializedSettings));
                     }
                     catch (Exception)
                     {
-                        tupleAuth = null;
+                        auth = null;
                     }
 
-                    return new Tuple<FSharpOption<SetupApiTokenAuth>, JSON>(tupleAuth, serializedSettings);
+                    return new Tuple<FSharpOption<SetupApiTokenAuth>, JSON>(auth, serializedSettings);
                 }), settings);
             }
 
