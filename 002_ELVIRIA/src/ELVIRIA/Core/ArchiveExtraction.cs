@@ -83,8 +83,7 @@ namespace ELVIRIA.Core
                                             expectedPath);
                                         // CreateDirectory creates any missing parents and does
                                         // nothing if the directory already exists.
-                                        DirectoryInfo dir =
-                                            Directory.CreateDirectory(expectedPath);
+                                        Directory.CreateDirectory(expectedPath);
                                         // A directory entry finishes without writing bytes, so it
                                         // adds nothing to the progress total.
                                         return asyncBuilder.Zero();
@@ -162,9 +161,6 @@ namespace ELVIRIA.Core
                                         // The lock is local to this extraction, so separate
                                         // extract calls do not block each other.
                                         object lockObject = new object();
-                                        // Progress is measured against this total for the whole
-                                        // run.
-                                        long expectedLength = totalLength;
                                         // This is shared by every entry's copy, so it must
                                         // tolerate concurrent calls.
                                         FSharpFunc<int, Unit> reportBytesExtracted = FuncConvert.FromAction<int>(read =>
@@ -184,7 +180,7 @@ namespace ELVIRIA.Core
                                                     Percentage.NewPercentage(
                                                         100.0 *
                                                         ((double)totalBytesExtracted /
-                                                         (double)expectedLength));
+                                                         (double)totalLength));
                                                 // Reporting happens inside the lock, so reported
                                                 // percentages never go backwards.
                                                 reportProgress.Invoke(percentageExtracted);

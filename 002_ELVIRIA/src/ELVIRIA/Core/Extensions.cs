@@ -30,9 +30,7 @@ public static partial class Extensions   // augmentations
         : null;
 
     public static bool IsOperationCanceledException(Exception exn) =>
-        exn is OperationCanceledException
-        ? true
-        : false;
+        exn is OperationCanceledException;
 
     /// <summary>
     /// Rethrows through ExceptionDispatchInfo so the original stack trace is kept. The return is
@@ -46,23 +44,23 @@ public static partial class Extensions   // augmentations
     public static FSharpAsync<Unit> CopyToAsync(Stream @this, Stream destination, FSharpFunc<int, Unit> reportBytesRead, [OptionalArgument] FSharpOption<int> bufferSize) {
         // The buffer is allocated once and reused for every read, so each write must only cover
         // the first bytesRead bytes.
-        var buffer = new byte[Microsoft.FSharp.Core.Operators.DefaultArg<int>(bufferSize, 81920)];
-        return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(unitVar => {
+        var buffer = new byte[Operators.DefaultArg<int>(bufferSize, 81920)];
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(unitVar => {
             bool moreBytesToRead = true;
-            return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.While(FSharpFunc<Unit, bool>.FromConverter(guardVar => moreBytesToRead),
-                Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(loopVar => {
-                    return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(CommonExtensions.AsyncRead(@this, buffer, FSharpOption<int>.Some(0), FSharpOption<int>.Some(buffer.Length)), FSharpFunc<int, FSharpAsync<Unit>>.FromConverter(bytesRead => {
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.While(FSharpFunc<Unit, bool>.FromConverter(guardVar => moreBytesToRead),
+                ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(loopVar => {
+                    return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(CommonExtensions.AsyncRead(@this, buffer, FSharpOption<int>.Some(0), FSharpOption<int>.Some(buffer.Length)), FSharpFunc<int, FSharpAsync<Unit>>.FromConverter(bytesRead => {
                         // A read of zero bytes marks the end of the source stream, which ends the
                         // while loop.
                         if (bytesRead == 0) {
                             moreBytesToRead = false;
-                            return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                            return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                         }
-                        return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(CommonExtensions.AsyncWrite(destination, buffer, FSharpOption<int>.Some(0), FSharpOption<int>.Some(bytesRead)), FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(_arg2 => {
+                        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(CommonExtensions.AsyncWrite(destination, buffer, FSharpOption<int>.Some(0), FSharpOption<int>.Some(bytesRead)), FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(_ => {
                             // Progress is reported after each chunk has been written, with the
                             // size of that chunk rather than a running total.
                             reportBytesRead.Invoke(bytesRead);
-                            return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                            return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                         }));
                     }));
                 })));
@@ -74,7 +72,7 @@ public static partial class Extensions   // augmentations
     /// the headers collection it is given, so the message's own headers are masked too.
     /// </summary>
     internal static HttpHeaders hideAuthorizationHeaderValues(HttpHeaders headers) {
-        FSharpFunc<IEnumerable<string>, Unit> gifunc() => FSharpFunc<IEnumerable<string>, Unit>.FromConverter(authValues => {
+        FSharpFunc<IEnumerable<string>, Unit> maskAuthorizationValues() => FSharpFunc<IEnumerable<string>, Unit>.FromConverter(authValues => {
             var collapsedAuth = SeqModule.Map(FSharpFunc<string, string>.FromConverter(_ => "***"), authValues);
             // The header is removed before the masked values are added, so the originals are not
             // kept alongside them.
@@ -82,14 +80,13 @@ public static partial class Extensions   // augmentations
             headers.Add("Authorization", collapsedAuth);
             return null;
         });
-        var gi = gifunc();
         var headersContainsAuth = headers.TryGetValues("Authorization", out var authVal);
-        OptionModule.Iterate<IEnumerable<string>>(gi, headersContainsAuth ? FSharpOption<IEnumerable<string>>.Some(authVal) : null);
+        OptionModule.Iterate<IEnumerable<string>>(maskAuthorizationValues(), headersContainsAuth ? FSharpOption<IEnumerable<string>>.Some(authVal) : null);
         return headers;
     }
 
     public static FSharpAsync<(string Content, HttpHeaders Headers, HttpMethod Method, Uri? RequestUri, Version Version)> ReadAsStringAsync(HttpRequestMessage @this) {
-        var builder = Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder;
+        var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
         return builder.Delay(FSharpFunc<Unit, FSharpAsync<(string Content, HttpHeaders Headers, HttpMethod Method, Uri? RequestUri, Version Version)>>.FromConverter(unitVar => {
             // Requests without content produce null content instead of failing.
             var readContent = @this.Content == null
@@ -106,14 +103,13 @@ public static partial class Extensions   // augmentations
                     obfuscated = content;
                 }
 
-                var msg = @this;
-                return builder.Return((obfuscated, hideAuthorizationHeaderValues(msg.Headers), msg.Method, msg.RequestUri, msg.Version));
+                return builder.Return((obfuscated, hideAuthorizationHeaderValues(@this.Headers), @this.Method, @this.RequestUri, @this.Version));
             }));
         }));
     }
 
     public static FSharpAsync<(string Content, HttpHeaders Headers, string ReasonPhrase, HttpStatusCode StatusCode, Version Version)> ReadAsStringAsync(HttpResponseMessage @this) {
-        var builder = Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder;
+        var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
         return builder.Delay(FSharpFunc<Unit, FSharpAsync<(string Content, HttpHeaders Headers, string ReasonPhrase, HttpStatusCode StatusCode, Version Version)>>.FromConverter(unitVar => {
             var readContent = @this.Content == null
                 ? builder.Return<string>(null)
@@ -168,8 +164,7 @@ public static partial class Extensions   // augmentations
             if (isDefined<a,b>(value))
                 throw new UnhandledException($"Unhandled enum member: {type}: {value}");
             else {
-                string msg = $"Undefined enum member: {type}: {value}";
-                throw new Exception(msg);
+                throw new Exception($"Undefined enum member: {type}: {value}");
             }
         }
     }

@@ -153,7 +153,7 @@ namespace ELVIRIA.Core
 
                 writeExceptionObject(writer, convertPropertyName, value, () =>
                 {
-                    var xs =
+                    var dataProperties =
                         Array.FindAll(
                             value.GetType().GetProperties(),
                             property => dataPropertyNameRegex.IsMatch(property.Name));
@@ -161,11 +161,11 @@ namespace ELVIRIA.Core
                     // With exactly one matching property it is written as "data"; with several,
                     // each keeps its own name, such as Data1 and Data2.
                     Func<PropertyInfo, string> toPropName =
-                        xs.Length == 1
+                        dataProperties.Length == 1
                             ? (Func<PropertyInfo, string>)(_ => "Data")
                             : (prop => prop.Name);
 
-                    foreach (var prop in xs)
+                    foreach (var prop in dataProperties)
                     {
                         writer.WritePropertyName(convertPropertyName(toPropName(prop)));
                         write<object>(writer, options)(prop.GetValue(value));
