@@ -187,33 +187,23 @@ namespace Elmish
         {
           if (obj != null)
           {
-            int num1 = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            int num2 = !(obj is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            if (num1 == num2)
+            int thisTag = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            int objTag = !(obj is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            if (thisTag == objTag)
             {
-              Program.Msg<T0, T1>.Event @event;
-              Program.Msg<T0, T1>.Event event2;
-              IComparer genericComparer;
-              T0 item1;
               if (this is Program.Msg<T0, T1>.Event)
               {
-                @event = (Program.Msg<T0, T1>.Event)this;
-                event2 = (Program.Msg<T0, T1>.Event)obj;
-                genericComparer = LanguagePrimitives.GenericComparer;
-                item1 = @event.item;
-                T0 item2 = event2.item;
-                return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T0>(genericComparer, item1, item2);
+                Program.Msg<T0, T1>.Event @event = (Program.Msg<T0, T1>.Event)this;
+                Program.Msg<T0, T1>.Event event2 = (Program.Msg<T0, T1>.Event)obj;
+                return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T0>(LanguagePrimitives.GenericComparer, @event.item, event2.item);
               }
               Program.Msg<T0, T1>.Action action1 = (Program.Msg<T0, T1>.Action)this;
               Program.Msg<T0, T1>.Action action2 = (Program.Msg<T0, T1>.Action)obj;
-              genericComparer = LanguagePrimitives.GenericComparer;
-              T1 item3 = action1.item;
-              T1 item4 = action2.item;
-              return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T1>(genericComparer, item3, item4);
+              return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T1>(LanguagePrimitives.GenericComparer, action1.item, action2.item);
             }
             // Different cases order by tag, so every Event sorts before every Action whatever the
             // items are.
-            return num1 - num2;
+            return thisTag - objTag;
           }
           // A non-null message sorts after null.
           return 1;
@@ -233,67 +223,46 @@ namespace Elmish
         Program.Msg<T0, T1> msg = (Program.Msg<T0, T1>)obj;
         if (this != null)
         {
-          if ((Program.Msg<T0, T1>)obj != null)
+          if (msg != null)
           {
-            int num1 = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            int num2 = !(msg is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            if (num1 == num2)
+            int thisTag = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            int msgTag = !(msg is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            if (thisTag == msgTag)
             {
-              Program.Msg<T0, T1>.Event @event;
-              Program.Msg<T0, T1>.Event event2;
-              T0 item1;
               if (this is Program.Msg<T0, T1>.Event)
               {
-                @event = (Program.Msg<T0, T1>.Event)this;
-                event2 = (Program.Msg<T0, T1>.Event)msg;
-                item1 = @event.item;
-                T0 item2 = event2.item;
-                return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T0>(comp, item1, item2);
+                Program.Msg<T0, T1>.Event @event = (Program.Msg<T0, T1>.Event)this;
+                Program.Msg<T0, T1>.Event event2 = (Program.Msg<T0, T1>.Event)msg;
+                return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T0>(comp, @event.item, event2.item);
               }
               Program.Msg<T0, T1>.Action action1 = (Program.Msg<T0, T1>.Action)this;
               Program.Msg<T0, T1>.Action action2 = (Program.Msg<T0, T1>.Action)msg;
-              T1 item3 = action1.item;
-              T1 item4 = action2.item;
-              return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T1>(comp, item3, item4);
+              return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<T1>(comp, action1.item, action2.item);
             }
-            return num1 - num2;
+            return thisTag - msgTag;
           }
           return 1;
         }
-        return (Program.Msg<T0, T1>)obj != null ? -1 : 0;
+        return msg != null ? -1 : 0;
       }
 
       public int GetHashCode(IEqualityComparer comp)
       {
         if (this != null)
         {
-          int num = 0;
-          Program.Msg<T0, T1>.Event @event;
-          T0 item;
+          int tag;
           if (this is Program.Msg<T0, T1>.Event)
           {
-            @event = (Program.Msg<T0, T1>.Event)this;
-            num = 0;
-            int num1 = -1640531527;
-            item = @event.item;
-            int hashWithComparerIntrinsic = LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<T0>(comp, item);
+            Program.Msg<T0, T1>.Event @event = (Program.Msg<T0, T1>.Event)this;
+            tag = 0;
             // The tag term separates the cases. For an Event, tag 0 adds (0<<6)+(0>>2) = 0, so the
             // result is the constant plus the item hash. For an Action, tag 1 adds (1<<6)+(1>>2) =
             // 64 + 0 = 64. The sums wrap on overflow, since C# arithmetic is unchecked by default.
-            int num2 = (num << 6) + (num >> 2);
-            int num3 = hashWithComparerIntrinsic + num2;
-            int num4 = num1 + num3;
-            return num4;
+            return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<T0>(comp, @event.item) + ((tag << 6) + (tag >> 2)));
           }
           Program.Msg<T0, T1>.Action action = (Program.Msg<T0, T1>.Action)this;
-          num = 1;
-          int num5 = -1640531527;
-          T1 item1 = action.item;
-          int hashWithComparerIntrinsic1 = LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<T1>(comp, item1);
-          int num6 = (num << 6) + (num >> 2);
-          int num7 = hashWithComparerIntrinsic1 + num6;
-          int num8 = num5 + num7;
-          return num8;
+          tag = 1;
+          return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<T1>(comp, action.item) + ((tag << 6) + (tag >> 2)));
         }
         return 0;
       }
@@ -307,34 +276,26 @@ namespace Elmish
 
       public bool Equals(object obj, IEqualityComparer comp)
       {
-        Program.Msg<T0, T1> msg;
         if (this != null)
         {
-          msg = obj as Program.Msg<T0, T1>;
+          Program.Msg<T0, T1> msg = obj as Program.Msg<T0, T1>;
           if (msg != null)
           {
-            int num1 = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            int num2 = !(msg is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            if (num1 == num2)
+            int thisTag = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            int msgTag = !(msg is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            if (thisTag == msgTag)
             {
-              Program.Msg<T0, T1>.Event @event;
-              Program.Msg<T0, T1>.Event event2;
-              T0 item1;
               if (this is Program.Msg<T0, T1>.Event)
               {
-                @event = (Program.Msg<T0, T1>.Event)this;
-                event2 = (Program.Msg<T0, T1>.Event)msg;
-                item1 = @event.item;
-                T0 item2 = event2.item;
+                Program.Msg<T0, T1>.Event @event = (Program.Msg<T0, T1>.Event)this;
+                Program.Msg<T0, T1>.Event event2 = (Program.Msg<T0, T1>.Event)msg;
                 // The supplied comparer alone decides item equality, so a custom IEqualityComparer
                 // can loosen or tighten it.
-                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<T0>(comp, item1, item2);
+                return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<T0>(comp, @event.item, event2.item);
               }
               Program.Msg<T0, T1>.Action action1 = (Program.Msg<T0, T1>.Action)this;
               Program.Msg<T0, T1>.Action action2 = (Program.Msg<T0, T1>.Action)msg;
-              T1 item3 = action1.item;
-              T1 item4 = action2.item;
-              return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<T1>(comp, item3, item4);
+              return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<T1>(comp, action1.item, action2.item);
             }
             // Messages of different cases are never equal, even with equal items.
             return false;
@@ -350,28 +311,21 @@ namespace Elmish
         {
           if (obj != null)
           {
-            int num1 = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            int num2 = !(obj is Program.Msg<T0, T1>.Action) ? 0 : 1;
-            if (num1 == num2)
+            int thisTag = !(this is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            int objTag = !(obj is Program.Msg<T0, T1>.Action) ? 0 : 1;
+            if (thisTag == objTag)
             {
-              Program.Msg<T0, T1>.Event @event;
-              Program.Msg<T0, T1>.Event event2;
-              T0 item1;
               if (this is Program.Msg<T0, T1>.Event)
               {
-                @event = (Program.Msg<T0, T1>.Event)this;
-                event2 = (Program.Msg<T0, T1>.Event)obj;
-                item1 = @event.item;
-                T0 item2 = event2.item;
+                Program.Msg<T0, T1>.Event @event = (Program.Msg<T0, T1>.Event)this;
+                Program.Msg<T0, T1>.Event event2 = (Program.Msg<T0, T1>.Event)obj;
                 // ER semantics: a NaN item equals itself here, unlike with the F# = operator, so
                 // such messages still work as dictionary keys.
-                return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<T0>(item1, item2);
+                return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<T0>(@event.item, event2.item);
               }
               Program.Msg<T0, T1>.Action action1 = (Program.Msg<T0, T1>.Action)this;
               Program.Msg<T0, T1>.Action action2 = (Program.Msg<T0, T1>.Action)obj;
-              T1 item3 = action1.item;
-              T1 item4 = action2.item;
-              return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<T1>(item3, item4);
+              return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<T1>(action1.item, action2.item);
             }
             return false;
           }
